@@ -63,7 +63,7 @@ internal class SystemForegroundEventProvider : BaseEventNotificationProvider<Sys
         // The hook range already limits events to foreground changes; the object and child checks
         // drop events raised for objects inside a window.
         if (
-            eventType is not EventType.EVENT_SYSTEM_FOREGROUND
+            eventType is not User32.EventType.EVENT_SYSTEM_FOREGROUND
             || objectId is not WindowObjectId.CHILDID_SELF
             || childId is not 0
         )
@@ -96,8 +96,8 @@ internal class SystemForegroundEventProvider : BaseEventNotificationProvider<Sys
         {
             // this function may take seconds, but we don't care it, we have 5 seconds to do this.
             _winEventHookHandle = User32.SetWinEventHook(
-                EventType.EVENT_SYSTEM_FOREGROUND,
-                EventType.EVENT_SYSTEM_FOREGROUND,
+                User32.EventType.EVENT_SYSTEM_FOREGROUND,
+                User32.EventType.EVENT_SYSTEM_FOREGROUND,
                 IntPtr.Zero,
                 _winEventCallbackDelegate,
                 0,

@@ -10,7 +10,6 @@ using Torritix.TechHub.Sdk.Common;
 using Torritix.TechHub.Sdk.Common.Utilities;
 using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
 using Torritix.TechHub.Sdk.Common.Utilities.Logging;
-using DCF.Common.Messages.Status;
 
 using Microsoft.Diagnostics.Tracing;
 using Microsoft.Diagnostics.Tracing.Parsers;

@@ -56,8 +56,8 @@ internal class SleepStudyTraceEventProvider : BaseEventNotificationProvider<Slee
         void ConstructSession()
         {
             _session = new TraceEventSession(
-                SessionName: "DtpSleepStudySession",
-                SessionOptions: TraceEventSessionOptions.Create);
+                sessionName: "DtpSleepStudySession",
+                options: TraceEventSessionOptions.Create);
 
             _session.EnableProvider(PowerSleepStudyGuid, TraceEventLevel.Verbose);
 
