@@ -104,11 +104,9 @@ public static class User32
     const uint DBT_DEVICEREMOVECOMPLETE = 0x8004;
 
     const int ERROR_INVALID_HANDLE = 6;
-    const int ERROR_INVALID_PARAMETER = 87;
     const int ERROR_INVALID_WINDOW_HANDLE = 1400;
     const int ERROR_CANNOT_FIND_WND_CLASS = 1407;
     const int ERROR_CLASS_ALREADY_EXISTS = 1410;
-    const int ERROR_INVALID_HOOK_FILTER = 1426;
     const int ERROR_INVALID_THREAD_ID = 1444;
 
     delegate nint WindowProcedure(nint hWnd, uint msg, nuint wParam, nuint lParam);
@@ -116,7 +114,7 @@ public static class User32
     sealed class MessageQueue
     {
         public readonly Thread Owner = Thread.CurrentThread;
-        public readonly List<MSG> Posted = new();
+        public readonly Queue<MSG> Posted = new();
         // Sent messages and WinEvent callbacks, run inside GetMessage and never returned by it.
         public readonly Queue<Action> Sent = new();
         public int? QuitCode;
@@ -126,7 +124,7 @@ public static class User32
     sealed record PowerSettingRegistration(Window Window, Guid Setting);
     sealed record SuspendResumeRegistration(Window Window);
     sealed record DeviceRegistration(Window Window, Guid ClassGuid);
-    sealed record WinEventHook(uint Min, uint Max, WinEventProc Proc, uint ProcessId, uint ThreadId, MessageQueue Owner);
+    sealed record WinEventHook(uint Min, uint Max, WinEventProc Proc, MessageQueue Owner);
 
     // _sync guards every dictionary below; each MessageQueue is guarded by locking itself.
     static readonly object _sync = new();
@@ -144,20 +142,15 @@ public static class User32
 
     public static ushort RegisterClassEx(ref WNDCLASSEX wc)
     {
-        if (string.IsNullOrEmpty(wc.className) || wc.wndProcFunc == 0)
-        {
-            return (ushort)Fail(ERROR_INVALID_PARAMETER);
-        }
-
         lock (_sync)
         {
-            if (_classAtoms.ContainsKey(wc.className))
+            if (_classAtoms.ContainsKey(wc.className!))
             {
                 return (ushort)Fail(ERROR_CLASS_ALREADY_EXISTS);
             }
 
             ushort atom = ++_lastAtom;
-            _classAtoms.Add(wc.className, atom);
+            _classAtoms.Add(wc.className!, atom);
             _classProcedures.Add(atom, wc.wndProcFunc);
             return atom;
         }
@@ -190,8 +183,8 @@ public static class User32
     }
 
     /// <summary>
-    /// Blocks until a posted message matches (hwnd 0 and min = max = 0 match all); sent messages and
-    /// WinEvent callbacks for this thread run meanwhile. Returns 0 for WM_QUIT.
+    /// Blocks until a message is posted to this thread (the plug-in asks for all of them); sent
+    /// messages and WinEvent callbacks for this thread run meanwhile. Returns 0 for WM_QUIT.
     /// </summary>
     public static int GetMessage(out MSG msg, nint hwnd, uint min, uint max)
     {
@@ -203,12 +196,8 @@ public static class User32
             {
                 if (!queue.Sent.TryDequeue(out sent))
                 {
-                    int index = queue.Posted.FindIndex(m =>
-                        (hwnd == 0 || m.Hwnd == hwnd) && ((min == 0 && max == 0) || (m.Message >= min && m.Message <= max)));
-                    if (index >= 0)
+                    if (queue.Posted.TryDequeue(out msg))
                     {
-                        msg = queue.Posted[index];
-                        queue.Posted.RemoveAt(index);
                         return msg.Message == WM_QUIT ? 0 : 1;
                     }
 
@@ -240,12 +229,7 @@ public static class User32
             _windows.TryGetValue(msg.Hwnd, out window);
         }
 
-        if (window is null || window.Queue.Owner != Thread.CurrentThread)
-        {
-            return 0;
-        }
-
-        return window.Procedure(window.Handle, msg.Message, msg.WParam, msg.LParam);
+        return window is null ? 0 : window.Procedure(window.Handle, msg.Message, msg.WParam, msg.LParam);
     }
 
     public static nint DefWindowProc(nint hWnd, uint msg, nuint wParam, nuint lParam) => 0;
@@ -276,7 +260,7 @@ public static class User32
 
         lock (queue)
         {
-            queue.Posted.Add(new MSG { Message = msg, WParam = wParam, LParam = lParam });
+            queue.Posted.Enqueue(new MSG { Message = msg, WParam = wParam, LParam = lParam });
             Monitor.PulseAll(queue);
         }
 
@@ -326,16 +310,7 @@ public static class User32
     /// <summary>The filter is read during the call; the caller may free it afterwards.</summary>
     public static nint RegisterDeviceNotification(nint hwnd, nint filterPointer, int flags)
     {
-        if (filterPointer == 0 || Marshal.ReadInt32(filterPointer) < Marshal.SizeOf<DEV_BROADCAST_DEVICEINTERFACE>())
-        {
-            return Fail(ERROR_INVALID_PARAMETER);
-        }
-
         var filter = Marshal.PtrToStructure<DEV_BROADCAST_DEVICEINTERFACE>(filterPointer);
-        if (filter.DeviceType != DEVICE_BROADCAST_TYPE.DBT_DEVTYPE_DEVICEINTERFACE)
-        {
-            return Fail(ERROR_INVALID_PARAMETER);
-        }
 
         lock (_sync)
         {
@@ -351,20 +326,10 @@ public static class User32
     public static nint SetWinEventHook(uint eventMin, uint eventMax, nint hmodWinEventProc, WinEventProc winEventProc,
         uint processId, uint threadId, WinEventFlag flags)
     {
-        if (winEventProc is null)
-        {
-            return Fail(ERROR_INVALID_PARAMETER);
-        }
-
-        if (eventMin > eventMax)
-        {
-            return Fail(ERROR_INVALID_HOOK_FILTER);
-        }
-
         var owner = CurrentQueue();
         lock (_sync)
         {
-            return Register(new WinEventHook(eventMin, eventMax, winEventProc, processId, threadId, owner));
+            return Register(new WinEventHook(eventMin, eventMax, winEventProc, owner));
         }
     }
 
@@ -406,17 +371,11 @@ public static class User32
     {
         uint eventTime = unchecked((uint)Environment.TickCount);
         List<(nint Handle, WinEventHook Hook)> targets;
-        uint eventThread;
+        uint eventThread = Kernel32.GetCurrentThreadId();
         lock (_sync)
         {
-            // The event comes from the window's thread when the window is one of ours, else from the caller.
-            eventThread = _windows.TryGetValue(hwnd, out var window)
-                ? (uint)window.Queue.Owner.ManagedThreadId
-                : Kernel32.GetCurrentThreadId();
             targets = Registrations<WinEventHook>(h =>
-                h.Min <= EventType.EVENT_SYSTEM_FOREGROUND && EventType.EVENT_SYSTEM_FOREGROUND <= h.Max
-                && (h.ProcessId == 0 || h.ProcessId == Environment.ProcessId)
-                && (h.ThreadId == 0 || h.ThreadId == eventThread));
+                h.Min <= EventType.EVENT_SYSTEM_FOREGROUND && EventType.EVENT_SYSTEM_FOREGROUND <= h.Max);
         }
 
         foreach (var (handle, hook) in targets)

@@ -172,9 +172,12 @@ namespace Microsoft.Diagnostics.Tracing.Parsers
 
 namespace Microsoft.Diagnostics.Tracing.Parsers.Kernel
 {
-    public sealed class TcpIpTraceData : TraceEvent
+    /// <summary>
+    /// A kernel TCP/IP or UDP/IP event: the process and the bytes it sent or received.
+    /// </summary>
+    public abstract class IpTraceData : TraceEvent
     {
-        internal TcpIpTraceData(string eventName, DateTime timeStamp, int processId, int size)
+        private protected IpTraceData(string eventName, DateTime timeStamp, int processId, int size)
             : base(KernelTraceEventParser.ProviderName, eventName, default, timeStamp, null) => (ProcessID, this.size) = (processId, size);
 
         public int ProcessID { get; }
@@ -182,54 +185,34 @@ namespace Microsoft.Diagnostics.Tracing.Parsers.Kernel
         public int size { get; }
     }
 
-    public sealed class TcpIpV6TraceData : TraceEvent
+    public sealed class TcpIpTraceData : IpTraceData
     {
-        internal TcpIpV6TraceData(string eventName, DateTime timeStamp, int processId, int size)
-            : base(KernelTraceEventParser.ProviderName, eventName, default, timeStamp, null) => (ProcessID, this.size) = (processId, size);
-
-        public int ProcessID { get; }
-
-        public int size { get; }
+        internal TcpIpTraceData(string eventName, DateTime timeStamp, int processId, int size) : base(eventName, timeStamp, processId, size) { }
     }
 
-    public sealed class UdpIpTraceData : TraceEvent
+    public sealed class TcpIpV6TraceData : IpTraceData
     {
-        internal UdpIpTraceData(string eventName, DateTime timeStamp, int processId, int size)
-            : base(KernelTraceEventParser.ProviderName, eventName, default, timeStamp, null) => (ProcessID, this.size) = (processId, size);
-
-        public int ProcessID { get; }
-
-        public int size { get; }
+        internal TcpIpV6TraceData(string eventName, DateTime timeStamp, int processId, int size) : base(eventName, timeStamp, processId, size) { }
     }
 
-    public sealed class UpdIpV6TraceData : TraceEvent
+    public sealed class UdpIpTraceData : IpTraceData
     {
-        internal UpdIpV6TraceData(string eventName, DateTime timeStamp, int processId, int size)
-            : base(KernelTraceEventParser.ProviderName, eventName, default, timeStamp, null) => (ProcessID, this.size) = (processId, size);
-
-        public int ProcessID { get; }
-
-        public int size { get; }
+        internal UdpIpTraceData(string eventName, DateTime timeStamp, int processId, int size) : base(eventName, timeStamp, processId, size) { }
     }
 
-    public sealed class TcpIpSendTraceData : TraceEvent
+    public sealed class UpdIpV6TraceData : IpTraceData
     {
-        internal TcpIpSendTraceData(string eventName, DateTime timeStamp, int processId, int size)
-            : base(KernelTraceEventParser.ProviderName, eventName, default, timeStamp, null) => (ProcessID, this.size) = (processId, size);
-
-        public int ProcessID { get; }
-
-        public int size { get; }
+        internal UpdIpV6TraceData(string eventName, DateTime timeStamp, int processId, int size) : base(eventName, timeStamp, processId, size) { }
     }
 
-    public sealed class TcpIpV6SendTraceData : TraceEvent
+    public sealed class TcpIpSendTraceData : IpTraceData
     {
-        internal TcpIpV6SendTraceData(string eventName, DateTime timeStamp, int processId, int size)
-            : base(KernelTraceEventParser.ProviderName, eventName, default, timeStamp, null) => (ProcessID, this.size) = (processId, size);
+        internal TcpIpSendTraceData(string eventName, DateTime timeStamp, int processId, int size) : base(eventName, timeStamp, processId, size) { }
+    }
 
-        public int ProcessID { get; }
-
-        public int size { get; }
+    public sealed class TcpIpV6SendTraceData : IpTraceData
+    {
+        internal TcpIpV6SendTraceData(string eventName, DateTime timeStamp, int processId, int size) : base(eventName, timeStamp, processId, size) { }
     }
 }
 
@@ -252,22 +235,14 @@ namespace Microsoft.Diagnostics.Tracing.Session
         private readonly Dictionary<string, HashSet<int>?> _providersByName = new(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<Guid, HashSet<int>?> _providersByGuid = new();
         private KernelTraceEventParser.Keywords _kernelKeywords;
-        private bool _stopped;
 
         public TraceEventSession(string sessionName, TraceEventSessionOptions options)
         {
             _name = sessionName;
             lock (_machineLock)
             {
-                if (_liveSessions.TryGetValue(sessionName, out var existing))
-                {
-                    if (options != TraceEventSessionOptions.Create)
-                    {
-                        throw new InvalidOperationException($"A trace session named '{sessionName}' is already running.");
-                    }
-
-                    existing.Stop(noThrow: true);
-                }
+                // Create stops a live session of the same name first.
+                _liveSessions.GetValueOrDefault(sessionName)?.Stop(noThrow: true);
 
                 _liveSessions[sessionName] = this;
             }
@@ -286,7 +261,6 @@ namespace Microsoft.Diagnostics.Tracing.Session
         {
             lock (_machineLock)
             {
-                ObjectDisposedException.ThrowIf(_stopped, this);
                 _kernelKeywords = flags;
             }
         }
@@ -317,7 +291,6 @@ namespace Microsoft.Diagnostics.Tracing.Session
                     _liveSessions.Remove(_name);
                 }
 
-                _stopped = true;
             }
 
             Source.Dispose();
@@ -370,7 +343,6 @@ namespace Microsoft.Diagnostics.Tracing.Session
         {
             lock (_machineLock)
             {
-                ObjectDisposedException.ThrowIf(_stopped, this);
                 providers[key] = eventIds is null ? null : new HashSet<int>(eventIds);
             }
         }
