@@ -40,7 +40,5 @@ sealed class Received<TEvent> : IDisposable where TEvent : BaseEvent
 
     public TEvent Next() => _events.TryTake(out var e, Timeout) ? e : throw new TimeoutException($"no {typeof(TEvent).Name}");
 
-    public int Count => _events.Count;
-
     public void Dispose() => _listener.Dispose();
 }
