@@ -21,7 +21,6 @@ public static class User32
     public enum WindowMessage : uint
     {
         WM_POWERBROADCAST = 0x218,
-        WM_DEVICECHANGE = 0x219,
     }
 
     public static class WindowMessages
