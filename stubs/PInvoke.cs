@@ -280,8 +280,7 @@ public static class User32
                 return Fail(ERROR_INVALID_WINDOW_HANDLE);
             }
 
-            nint handle = ++_lastHandle;
-            _registrations.Add(handle, new PowerSettingRegistration(window, setting));
+            nint handle = Register(new PowerSettingRegistration(window, setting));
             // Queued under the lock so that a later value cannot overtake the current one.
             if (_powerSettingValues.TryGetValue(setting, out var value))
             {
