@@ -87,14 +87,25 @@ public class RuleTests(PluginFixture fixture)
     }
 
     [Fact]
-    public void SuspendResume_OtherPowerEventIsIgnored()
+    public void SuspendResume_OtherPowerEventIsIgnored_AcDcDoesNotThrow()
     {
+        using var acDc = new Received<AcDcPowerSourceEvent>(_plugin);
         using var received = new Received<SuspendResumeNotificationEvent>(_plugin);
+        var standardError = Console.Error;
+        var error = new StringWriter();
+        Console.SetError(error);
+        try
+        {
+            SystemSide.BroadcastPowerEvent(7);
+            SystemSide.BroadcastPowerEvent((uint)User32.PBT.PBT_APMSUSPEND);
+        }
+        finally
+        {
+            Console.SetError(standardError);
+        }
 
-        SystemSide.BroadcastPowerEvent(7);
-        SystemSide.BroadcastPowerEvent((uint)User32.PBT.PBT_APMRESUMEAUTOMATIC);
-
-        Assert.Equal(SuspendResumeNotificationEvent.SuspendResumeType.Resume, received.Next().Type);
+        Assert.Equal(SuspendResumeNotificationEvent.SuspendResumeType.Suspend, received.Next().Type);
+        Assert.DoesNotContain("threw", error.ToString());
     }
 
     [Fact]

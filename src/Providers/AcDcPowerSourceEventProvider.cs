@@ -122,12 +122,12 @@ internal class AcDcPowerSourceEventProvider : InitialEventProvider<AcDcPowerSour
     }
 
     /// <summary>
-    /// The LParam is unpacked only for WM_POWERBROADCAST, since other messages carry no
-    /// power-setting structure.
+    /// The LParam is unpacked only for WM_POWERBROADCAST with PBT_POWERSETTINGCHANGE, since other
+    /// messages and power broadcasts carry no power-setting structure.
     /// </summary>
     void BaseMessageProcessor(object sender, Win32MessageArgument msg)
     {
-        if (msg.Message != (uint)WM_POWERBROADCAST)
+        if (msg.Message != (uint)WM_POWERBROADCAST || (int)msg.WParam != PBT_POWERSETTINGCHANGE)
             return;
 
         // unpack data struct from argument
