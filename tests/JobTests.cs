@@ -7,6 +7,7 @@ using Torritix.TechHub.Plugins.SystemNotification;
 using Torritix.TechHub.Plugins.SystemNotification.ETW.Events;
 using Torritix.TechHub.Plugins.SystemNotification.Events;
 using Torritix.TechHub.Plugins.SystemNotification.Providers;
+using Torritix.TechHub.Sdk.Exceptions;
 using static Torritix.TechHub.Plugins.SystemNotification.Events.AcDcPowerSourceEvent;
 
 namespace SystemNotification.Tests;
@@ -72,11 +73,26 @@ public class JobTests(PluginFixture fixture)
         Assert.Equal(SuspendResumeNotificationEvent.SuspendResumeType.Suspend, suspend.Type);
         Assert.Equal((nuint)User32.PBT.PBT_APMSUSPEND, suspend.Message.WParam);
         Assert.Equal(SuspendResumeNotificationEvent.SuspendResumeType.Resume, received.Next().Type);
+
+        // Another user of the shared registration leaving keeps the provider's notifications.
+        Win32EventCore.Instance.RegisterSuspendResumeNotification();
+        Win32EventCore.Instance.DeregisterSuspendResumeNotification();
+        SystemSide.BroadcastPowerEvent((uint)User32.PBT.PBT_APMSUSPEND);
+        Assert.Equal(SuspendResumeNotificationEvent.SuspendResumeType.Suspend, received.Next().Type);
     }
 
     [Fact]
     public void Job4_ForegroundWindowChange()
     {
+        // Activation times out while the message thread is busy; the hook batch then runs late.
+        using (var busy = new ManualResetEventSlim())
+        using (var late = _plugin.GetEventListener<SystemForegroundEvent>(_ => { }))
+        {
+            Win32EventCore.Instance.PostBatch(busy.Wait);
+            Assert.Throws<DtpException>(late.Run);
+            busy.Set();
+        }
+
         using var received = new Received<SystemForegroundEvent>(_plugin);
 
         SystemSide.BringToForeground(0x4242);
@@ -103,6 +119,11 @@ public class JobTests(PluginFixture fixture)
         Assert.Equal(30u, e.HwDrips);
         Assert.Equal(1200u, e.EnergyChangeRate);
         Assert.Equal(42, e.ScenarioInstanceIdV2);
+
+        // The scenario may stop before the exit event comes; the session waits for it.
+        var exitLast = RuleTests.StandbyCycle(start.AddHours(1), sleep: TimeSpan.FromMinutes(5), screenOff: TimeSpan.FromMinutes(1),
+            scenario: TimeSpan.FromMinutes(6), capacityAtStart: 1000, capacityAtEnd: 900, received, exitLast: true);
+        Assert.Equal(("PowerButton", TimeSpan.FromMinutes(5)), (exitLast.ExitReason, exitLast.Duration));
     }
 
     [Fact]

@@ -25,13 +25,16 @@ public class RuleTests(PluginFixture fixture)
     static long Us(TimeSpan span) => (long)span.TotalMicroseconds;
 
     /// <summary>
-    /// Kernel-Power 506, 515, 507 and 516 of one standby session, and the event they make.
+    /// Kernel-Power 506, 515, 507 and 516 of one standby session (516 before 507 when exitLast), and the event they make.
     /// </summary>
     internal static ModernStandbyTraceEvent StandbyCycle(DateTime start, TimeSpan sleep, TimeSpan screenOff, TimeSpan scenario,
-        int capacityAtStart, int capacityAtEnd, Received<ModernStandbyTraceEvent> received)
+        int capacityAtStart, int capacityAtEnd, Received<ModernStandbyTraceEvent> received, bool exitLast = false)
     {
+        void Stop() => SystemSide.WriteTraceEvent(KernelPower, Guid.Empty, 516, "", start + scenario, new Dictionary<string, object>());
         SystemSide.WriteTraceEvent(KernelPower, Guid.Empty, 506, "", start, new Dictionary<string, object> { ["Reason"] = "Lid" });
         SystemSide.WriteTraceEvent(KernelPower, Guid.Empty, 515, "", start, new Dictionary<string, object>());
+        if (exitLast)
+            Stop();
         SystemSide.WriteTraceEvent(KernelPower, Guid.Empty, 507, "", start + sleep, new Dictionary<string, object>
         {
             ["Reason"] = "PowerButton",
@@ -43,7 +46,8 @@ public class RuleTests(PluginFixture fixture)
             ["SleepEnergyCapacityAtEnd"] = capacityAtEnd,
             ["ScenarioInstanceIdV2"] = 42L,
         });
-        SystemSide.WriteTraceEvent(KernelPower, Guid.Empty, 516, "", start + scenario, new Dictionary<string, object>());
+        if (!exitLast)
+            Stop();
         return received.Next();
     }
 

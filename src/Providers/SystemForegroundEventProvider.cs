@@ -88,7 +88,9 @@ internal class SystemForegroundEventProvider : BaseEventNotificationProvider<Sys
     /// </summary>
     public override void Activate()
     {
-        using AutoResetEvent signal = new(false);
+        // The signal is left to the collector, because a batch that runs after the timeout still
+        // sets it.
+        AutoResetEvent signal = new(false);
 
         // An out-of-context hook delivers callbacks to the thread that installed it, so the hook
         // is set on the core's message thread, which pumps messages.
@@ -118,10 +120,11 @@ internal class SystemForegroundEventProvider : BaseEventNotificationProvider<Sys
         }
         );
 
-        // Five seconds is the limit; on timeout the batch may still run later and set the handle
-        // after this method has thrown.
+        // Five seconds is the limit; on timeout the batch may still run later, so the unhook is
+        // queued behind it before this method throws.
         if (!signal.WaitOne(TimeSpan.FromSeconds(5)) || _winEventHookHandle == IntPtr.Zero)
         {
+            Deactivate();
             throw new DtpException("failed to SetWinEventHook");
         }
     }

@@ -325,6 +325,7 @@ public class Win32EventCore
     public object Sync = new object();
 
     nint _suspendResumeRegHandle;
+    int _suspendResumeRegCount;
 
     readonly object _suspendResumeRegSync = new object();
 
@@ -335,10 +336,10 @@ public class Win32EventCore
 
         lock (_suspendResumeRegSync)
         {
-            // This registration is not counted, so repeated registrations share one handle and the
-            // first deregistration removes it for everyone.
+            // Repeated registrations share one handle, which the last deregistration removes.
             if (_suspendResumeRegHandle != IntPtr.Zero)
             {
+                _suspendResumeRegCount++;
                 return;
             }
             _suspendResumeRegHandle = User32.RegisterSuspendResumeNotification(_hiddenWindowHandle, 0);
@@ -346,6 +347,7 @@ public class Win32EventCore
             {
                 throw new DtpException("failed to register suspend-resume notification");
             }
+            _suspendResumeRegCount = 1;
         }
     }
 
@@ -353,7 +355,7 @@ public class Win32EventCore
     {
         lock (_suspendResumeRegSync)
         {
-            if (_suspendResumeRegHandle == IntPtr.Zero)
+            if (_suspendResumeRegHandle == IntPtr.Zero || --_suspendResumeRegCount > 0)
             {
                 return;
             }

@@ -313,7 +313,7 @@ namespace Torritix.TechHub.Plugins.SystemNotification.ETW.Providers
                 #endregion CS_SCENARIO_STOP
 
                 // check if finished receiving events, if so pack data up and deliver
-                if (_enterReason != null && _exitReason != null && _scenarioStartTime != default && _scenarioStopTime != default)
+                if (!string.IsNullOrEmpty(_enterReason) && !string.IsNullOrEmpty(_exitReason) && _scenarioStartTime != default && _scenarioStopTime != default)
                 {
                     PackAndDeliver();
                     ResetAttributes();
@@ -371,7 +371,7 @@ namespace Torritix.TechHub.Plugins.SystemNotification.ETW.Providers
                 #endregion CS_SCENARIO_STOP
 
                 // check if finished receiving events, if so pack data up and deliver
-                if (_enterReason != null && _exitReason != null && _scenarioStartTime != default && _scenarioStopTime != default)
+                if (!string.IsNullOrEmpty(_enterReason) && !string.IsNullOrEmpty(_exitReason) && _scenarioStartTime != default && _scenarioStopTime != default)
                 {
                     PackAndDeliver();
                     ResetAttributes();

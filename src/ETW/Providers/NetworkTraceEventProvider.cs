@@ -96,7 +96,7 @@ namespace Torritix.TechHub.Plugins.SystemNotification.ETW.Providers
 
                 try
                 {
-                    _session.Source.Process();
+                    session.Source.Process();
                 }
                 catch (Exception e)
                 {
@@ -138,14 +138,13 @@ namespace Torritix.TechHub.Plugins.SystemNotification.ETW.Providers
                 {
                     _log.Error("cannot stop process in ETW TraceEventSession. It took too long");
                 }
-
-                _session.Source?.Dispose();
-                _session.Dispose();
             }
             finally
             {
-                // The field is cleared even if stopping throws, so a later Activate can start
-                // over.
+                // The session is disposed and the field cleared even if stopping throws, so a
+                // later Activate can start over.
+                _session.Source?.Dispose();
+                _session.Dispose();
                 _session = null;
             }
         }
