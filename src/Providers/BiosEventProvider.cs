@@ -90,7 +90,7 @@ internal class BiosEventProvider : BaseEventNotificationProvider<BiosEvent>
     // However, this function has a different behavior where when we generate the first event
     // inside ParseBiosEvents -- we generate the rest of the events (recursively) and then return 
     // ":  this Request + response for next requests" so we get the correct order.
-    private List<BiosEvent> ParseBiosEvents(byte[] rawData, DateTime occurenceTime)
+    private List<BiosEvent> ParseBiosEvents(byte[] rawData, DateTime occurrenceTime)
     {
         // Fetch the number of raw data bytes
         var rawDataLength = BitConverter.ToUInt16(rawData, 0) * 2;
@@ -107,7 +107,7 @@ internal class BiosEventProvider : BaseEventNotificationProvider<BiosEvent>
         // catch logs it.
         var biosEvents = new List<BiosEvent>
         {
-            new ((BiosEvent.EventType)BitConverter.ToUInt16(rawData, 2), rawData[2..nextEventIdLocation]) { OccurrenceTime = occurenceTime }
+            new ((BiosEvent.EventType)BitConverter.ToUInt16(rawData, 2), rawData[2..nextEventIdLocation]) { OccurrenceTime = occurrenceTime }
         };
 
         // Recurse to get the next events
@@ -115,7 +115,7 @@ internal class BiosEventProvider : BaseEventNotificationProvider<BiosEvent>
         {
             // A trailing buffer shorter than two bytes makes ToUInt16 throw in the recursive call,
             // so no events are delivered for the whole notification.
-            biosEvents.AddRange(ParseBiosEvents(rawData[nextEventIdLocation..rawData.Length], occurenceTime));
+            biosEvents.AddRange(ParseBiosEvents(rawData[nextEventIdLocation..rawData.Length], occurrenceTime));
         }
 
         return biosEvents;

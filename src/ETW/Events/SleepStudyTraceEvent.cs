@@ -38,7 +38,7 @@ public class SleepStudyTraceEvent : BaseEvent
 
         public TopOffender(
             string name,
-            DateTime evetnTime,
+            DateTime eventTime,
             int type,
             long activeTimeInHundredNs,
             long segmentDurationInUs,
@@ -46,7 +46,7 @@ public class SleepStudyTraceEvent : BaseEvent
             )
         {
             Name = name;
-            EventTime = evetnTime;
+            EventTime = eventTime;
             Type = type;
             ActiveTimeInHundredNs = activeTimeInHundredNs;
             SegmentDurationInUs = segmentDurationInUs;

@@ -116,10 +116,10 @@ namespace Torritix.TechHub.Plugins.SystemNotification.ETW.Providers
 
         public override void Deactivate()
         {
-            StopSesssion();
+            StopSession();
         }
 
-        private void StopSesssion()
+        private void StopSession()
         {
             using var _ = GetScopeLock();
 
@@ -151,7 +151,7 @@ namespace Torritix.TechHub.Plugins.SystemNotification.ETW.Providers
 
         public override void OnStop()
         {
-            StopSesssion();
+            StopSession();
         }
     }
 }

@@ -38,7 +38,7 @@ internal class SleepStudyTraceEventProvider : BaseEventNotificationProvider<Slee
         var e = new SleepStudyTraceEvent(
             new SleepStudyTraceEvent.TopOffender(
                 name: eventData.GetPayloadOrDefaultByName<string>("name"),
-                evetnTime: eventData.TimeStamp,
+                eventTime: eventData.TimeStamp,
                 type: eventData.GetPayloadOrDefaultByName<int>("type"),
                 activeTimeInHundredNs: eventData.GetPayloadOrDefaultByName<long>("activeTimeInHundredNs"),
                 segmentDurationInUs: eventData.GetPayloadOrDefaultByName<long>("segmentDurationInUs"),
