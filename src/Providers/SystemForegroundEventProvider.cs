@@ -110,8 +110,7 @@ internal class SystemForegroundEventProvider : BaseEventNotificationProvider<Sys
             // other native call can overwrite it.
             if (_winEventHookHandle == IntPtr.Zero)
             {
-                string errCode = $"{Marshal.GetLastWin32Error()}";
-                _log.Error($"failed to SetWinEventHook: {errCode}");
+                _log.Error($"failed to SetWinEventHook: {Marshal.GetLastWin32Error()}");
             }
 
             // The signal is set even on failure, so the waiter returns at once instead of waiting

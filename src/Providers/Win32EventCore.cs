@@ -52,12 +52,7 @@ public class Win32EventCore
         // Posting quit makes GetMessage return 0, which ends the dispatch loop.
         if (message is WindowMessages.WM_DESTROY)
         {
-            void PostQuit(int exitCode)
-            {
-                User32.PostQuitMessage(exitCode);
-            }
-
-            PostQuit(0);
+            User32.PostQuitMessage(0);
 
             return IntPtr.Zero;
         }
@@ -67,12 +62,7 @@ public class Win32EventCore
 
     public static Win32EventCore Instance => _lazyInstance.Value;
 
-    private static readonly Lazy<Win32EventCore> _lazyInstance = new(() =>
-    {
-        Win32EventCore instance = new();
-
-        return instance;
-    });
+    private static readonly Lazy<Win32EventCore> _lazyInstance = new(() => new Win32EventCore());
 
     nint _hiddenWindowHandle = IntPtr.Zero;
     readonly object _hiddenWindowCreationSync = new();
@@ -316,7 +306,7 @@ public class Win32EventCore
             throw new ArgumentNullException(nameof(pointer));
         }
 
-        ps = (POWERBROADCAST_SETTING)Marshal.PtrToStructure(pointer, typeof(POWERBROADCAST_SETTING))!;
+        ps = Marshal.PtrToStructure<POWERBROADCAST_SETTING>(pointer);
         data = new byte[ps.DataLength];
         int offset = (int)Marshal.OffsetOf<POWERBROADCAST_SETTING>("Data");
         Marshal.Copy(pointer + offset, data, 0, (int)ps.DataLength);
@@ -455,12 +445,8 @@ public class Win32EventCore
 
         SyncHiddenWindowCreation();
 
-        unchecked
-        {
-            // The post goes to the thread, not the window. unchecked has no effect on these
-            // constant arguments.
-            User32.PostThreadMessage(_hiddenWindowThreadId!.Value, WM_USER_BATCH, 0, 0);
-        }
+        // The post goes to the thread, not the window.
+        User32.PostThreadMessage(_hiddenWindowThreadId!.Value, WM_USER_BATCH, 0, 0);
     }
 
     public void Exit()
