@@ -89,8 +89,8 @@ internal class SuspendResumeNotificationProvider : BaseEventNotificationProvider
     /// </summary>
     public override void Deactivate()
     {
-        // Only one suspend-resume handle exists per process, so deactivating here drops the
-        // registration for every subscriber in this process.
+        // Only one suspend-resume handle exists per process; it is counted, so it stays until the
+        // last subscriber in this process deregisters.
         _win32EventCore.DeregisterSuspendResumeNotification();
         _win32EventCore.OnWin32MessagesReceived -= MessageProcessor;
     }
