@@ -32,7 +32,7 @@ public class JobTests(PluginFixture fixture)
     }
 
     [Fact]
-    public void Job1_PowerSourceChangeToDc()
+    public void PowerSourceChangeToDc()
     {
         SystemSide.SetPowerSetting(AcDcPowerSource, [0]);
         using var received = new Received<AcDcPowerSourceEvent>(_plugin);
@@ -45,7 +45,7 @@ public class JobTests(PluginFixture fixture)
     }
 
     [Fact]
-    public void Job2_BiosEventsFromOneNotificationInOrder()
+    public void BiosEventsFromOneNotificationInOrder()
     {
         using var received = new Received<BiosEvent>(_plugin);
 
@@ -62,7 +62,7 @@ public class JobTests(PluginFixture fixture)
     }
 
     [Fact]
-    public void Job3_SuspendAndResume()
+    public void SuspendAndResume()
     {
         using var received = new Received<SuspendResumeNotificationEvent>(_plugin);
 
@@ -82,7 +82,7 @@ public class JobTests(PluginFixture fixture)
     }
 
     [Fact]
-    public void Job4_ForegroundWindowChange()
+    public void ForegroundWindowChange()
     {
         // Activation times out while the message thread is busy; the hook batch then runs late.
         using (var busy = new ManualResetEventSlim())
@@ -101,7 +101,7 @@ public class JobTests(PluginFixture fixture)
     }
 
     [Fact]
-    public void Job5_ModernStandbySession()
+    public void ModernStandbySession()
     {
         using var received = new Received<ModernStandbyTraceEvent>(_plugin);
         var start = new DateTime(2026, 12, 1, 1, 0, 0, DateTimeKind.Local);
@@ -127,7 +127,7 @@ public class JobTests(PluginFixture fixture)
     }
 
     [Fact]
-    public void Job6_NetworkBytesPerProcess()
+    public void NetworkBytesPerProcess()
     {
         using var received = new Received<NetworkTraceEvent>(_plugin);
 
@@ -141,7 +141,7 @@ public class JobTests(PluginFixture fixture)
     }
 
     [Fact]
-    public void Job7_SleepStudyTopOffender()
+    public void SleepStudyTopOffender()
     {
         using var received = new Received<SleepStudyTraceEvent>(_plugin);
         var time = new DateTime(2026, 12, 2, 3, 4, 5, DateTimeKind.Local);
@@ -153,7 +153,7 @@ public class JobTests(PluginFixture fixture)
     }
 
     [Fact]
-    public void Job8_RunBlocksAndCallsBackOnTheCallingThread_RunAsyncEndsAfterStop()
+    public void RunBlocksAndCallsBackOnTheCallingThread_RunAsyncEndsAfterStop()
     {
         int callbackThread = 0;
         IEventListener listener = null!;
@@ -186,7 +186,7 @@ public class JobTests(PluginFixture fixture)
     }
 
     [Fact]
-    public void Job9_NothingReachesADeregisteredCallback()
+    public void NothingReachesADeregisteredCallback()
     {
         var calls = new BlockingCollection<SuspendResumeNotificationEvent>();
         ISystemNotificationSupport.EventReceiveCallback<SuspendResumeNotificationEvent> callback = calls.Add;
@@ -203,7 +203,7 @@ public class JobTests(PluginFixture fixture)
     }
 
     [Fact]
-    public void Job10_DeviceInterfaceArrival()
+    public void DeviceInterfaceArrival()
     {
         var deviceClass = Guid.NewGuid();
         var arrivals = new BlockingCollection<Guid>();
